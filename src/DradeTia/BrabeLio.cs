@@ -314,6 +314,7 @@ namespace DradeTia {
     private ArrayList catValues = new ArrayList();
 
     public static string licenseInfo = "";
+    public static string productversion = typeof(BrabeLio).Assembly.GetName().Version.ToString();
 
     private string mit = ""; // row markup
 
