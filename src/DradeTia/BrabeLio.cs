@@ -12,8 +12,10 @@ using System.Web.UI.WebControls.WebParts;
 using System.ComponentModel;
 using System.Drawing;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Administration;
 
 namespace DradeTia {
@@ -1079,6 +1081,308 @@ namespace DradeTia {
 
     } 
 
+    protected override void OnPreRender(EventArgs e) {
+      base.OnPreRender(e);
+      if (isDisabled || _PageReload == 9998) {
+        return;
+      }
+      if (trace)
+      dmp += "<li><b>OnPreRender</b>"; // dump
+
+      // evaluation period: 30 days from the first use
+      if (_InstallDate == DateTime.MinValue) {
+        _InstallDate = DateTime.Today;
+        try {
+          this.SetPersonalizationDirty();
+        } catch (Exception ex) {
+          dmp += "<li>Personalization Error:" + ex.Message;
+        }
+      }
+      int daysLeft = 30 - (DateTime.Today - _InstallDate.Date).Days;
+      if (trace)
+      dmp += "<li>InstallDate=" + _InstallDate.ToShortDateString() + "|days left=" + daysLeft;
+      licenseInfo = "";
+      if (!string.IsNullOrEmpty(_LicenseKey)) {
+        licenseInfo = "License key not valid. ";
+      }
+      if (daysLeft <= 0) {
+        Licensed = 0;
+        lit += "<br>The evaluation period has ended. A license key is needed to use this web part.";
+        licenseInfo += "The evaluation period has ended, a license key is needed.";
+        return;
+      }
+      Licensed = 1;
+      lic = "Evaluation period: " + daysLeft + " days left";
+      licenseInfo += "Evaluation period: " + daysLeft + " days left";
+
+      SPWeb web = null;
+      try {
+        reason = 10;
+        web = SPControl.GetContextWeb(Context);
+        if (!string.IsNullOrEmpty(_SiteName)) {
+          web = web.Site.OpenWeb(_SiteName);
+        }
+        reason = 20;
+        SPList list = web.Lists[_ListName];
+
+        // list view: the selected tab, else the one view name, else all items
+        string viewName = "";
+        if (hasViewTabs) {
+          if (string.IsNullOrEmpty(selViewName) && this.ViewState[tabViewState] != null) {
+            selViewName = this.ViewState[tabViewState].ToString();
+          }
+          if (string.IsNullOrEmpty(selViewName)) {
+            selViewName = Vnames[0];
+          }
+          this.ViewState[tabViewState] = selViewName; // kept for the next postback
+          viewName = selViewName;
+        } else if (Vnames != null) {
+          viewName = Vnames[0];
+        }
+        if (trace)
+        dmp += "<li>View=" + viewName;
+        reason = 30;
+        SPQuery query = new SPQuery();
+        if (!string.IsNullOrEmpty(viewName)) {
+          query = new SPQuery(list.Views[viewName]);
+        }
+        query.RowLimit = rowLimit;
+        SPListItemCollection items = list.GetItems(query);
+        if (trace)
+        dmp += "<li>Items=" + items.Count;
+
+        // the period of the current view
+        reason = 40;
+        date1 = curDate;
+        if (curView == 1) { // day
+          nUnits = _EndHour - _StartHour + 1;
+          date2 = date1.AddDays(1);
+        } else if (curView == 2) { // week
+          nUnits = 7;
+          if (_HideWeekend) {
+            nUnits = 5;
+          }
+          nCells = (_EndHour - _StartHour) * 4 + 1;
+          date2 = date1.AddDays(7);
+        } else if (curView == 3) { // month
+          nUnits = DateTime.DaysInMonth(date1.Year,date1.Month);
+          nCells = _EndHour - _StartHour + 1;
+          date2 = date1.AddMonths(1);
+        } else if (curView == 4) { // year
+          nUnits = 12;
+          nCells = 4;
+          date2 = date1.AddYears(1);
+        } else { // quarter
+          quarter = (curDate.Month - 1) / 3;
+          nUnits = 13;
+          date2 = date1.AddMonths(3);
+        }
+        date2 = date2.AddSeconds(-1); // last instant of the period
+        if (trace)
+        dmp += "<li>Period=" + date1 + " - " + date2 + "|units=" + nUnits + "|cells=" + nCells;
+
+        // cell styles
+        todaySty = cellStyle + ";background-color:" + todayColor;
+        weekendSty = cellStyle + ";background-color:" + weekendColor;
+        cellStyAlt = cellStyle + ";background-color:#f4f4f4";
+        todayStyAlt = cellStyAlt + ";background-color:" + todayColor;
+        weekendStyAlt = cellStyAlt + ";background-color:" + weekendColor;
+
+        // categories: Name=color;Name=color
+        category = _Category;
+        foreach (string catColor in _CategoryColors.Split(';')) {
+          int eq = catColor.IndexOf('=');
+          if (eq > 0) {
+            catNames.Add(catColor.Substring(0,eq));
+            catColors.Add(catColor.Substring(eq+1));
+          }
+        }
+
+        // group the items into rows
+        reason = 50;
+        string startColumn = "EventDate";
+        if (!string.IsNullOrEmpty(customStartTime)) {
+          startColumn = customStartTime;
+        }
+        string endColumn = "EndDate";
+        if (!string.IsNullOrEmpty(customEndTime)) {
+          endColumn = customEndTime;
+        }
+        Dictionary<string, List<SPListItem>> groups = new Dictionary<string, List<SPListItem>>();
+        List<string> groupNames = new List<string>();
+        foreach (SPListItem item in items) {
+          string group = list.Title;
+          if (!string.IsNullOrEmpty(_GroupBy)) {
+            group = Convert.ToString(item[_GroupBy]);
+            if (string.IsNullOrEmpty(group)) {
+              group = emptyGroup;
+            }
+          }
+          if (!groups.ContainsKey(group)) {
+            groups[group] = new List<SPListItem>();
+            groupNames.Add(group);
+          }
+          groups[group].Add(item);
+        }
+        groupNames.Sort(delegate(string a, string b) {
+          int order = 0;
+          if (!string.IsNullOrEmpty(sortGroupsBy)) {
+            order = string.Compare(Convert.ToString(groups[a][0][sortGroupsBy]),Convert.ToString(groups[b][0][sortGroupsBy]));
+          }
+          if (order == 0) {
+            order = string.Compare(a,b);
+          }
+          return order;
+        });
+        string tooltip = _Tooltip;
+        if (string.IsNullOrEmpty(tooltip) && !tooltipUseExtraColumn) {
+          tooltip = tooltipTemplate;
+        }
+        string currentUser = web.CurrentUser.ID + ";#";
+
+        // fill the rows
+        reason = 60;
+        string rows = "";
+        foreach (string group in groupNames) {
+          List<SPListItem> rowItems = groups[group];
+          rowItems.Sort(delegate(SPListItem a, SPListItem b) {
+            return Convert.ToDateTime(a[startColumn]).CompareTo(Convert.ToDateTime(b[startColumn]));
+          });
+          string[,] arr = new string[31,96];
+          arrFilled = false;
+          for (int i = 0; i < rowItems.Count; i++) {
+            SPListItem item = rowItems[i];
+            DateTime sd = Convert.ToDateTime(item[startColumn]);
+            DateTime ed = Convert.ToDateTime(item[endColumn]);
+            if (includeEndDate) {
+              ed = ed.Date.AddDays(1);
+            }
+            DateTime nx = DateTime.MinValue;
+            if (i < rowItems.Count - 1) {
+              nx = Convert.ToDateTime(rowItems[i+1][startColumn]);
+            }
+            string catValue = "";
+            if (!string.IsNullOrEmpty(_Category)) {
+              catValue = Convert.ToString(item[_Category]);
+            }
+            string customColor = "";
+            if (colorGradient) {
+              customColor = catValue;
+            }
+            string calExtra = "";
+            if (!string.IsNullOrEmpty(extraColumn)) {
+              calExtra = Convert.ToString(item[extraColumn]);
+            } else if (!string.IsNullOrEmpty(tooltip)) {
+              calExtra = Regex.Replace(tooltip,"\\{([^}]+)\\}",delegate(Match m) {return Convert.ToString(item[m.Groups[1].Value]);});
+            }
+            int calAuthor = 0;
+            if (Convert.ToString(item["Author"]).StartsWith(currentUser)) {
+              calAuthor = 1;
+            }
+            if (trace)
+            dmp += "<li>Item " + item.ID + "|" + group + "|" + sd + " - " + ed;
+            FillArr(sd,ed,Convert.ToString(item["Title"]),Convert.ToString(item["Location"]),catNames.IndexOf(catValue),item.ID.ToString(),calExtra,customColor,nx,calAuthor,Convert.ToString(item[infoColumn]),arr);
+          }
+          if (_HideEmptyRows && !arrFilled) {
+            continue;
+          }
+          string groupName = group;
+          if (groupIsLookup && group.Contains(";#")) {
+            groupName = group.Substring(group.IndexOf(";#") + 2);
+          }
+          string firstStyle = cellStyle;
+          if (_AlternateRowColors && rowCnt % 2 != 0) {
+            firstStyle = cellStyAlt;
+          }
+          mit = "<td class=AETLfirstcolumn style='" + firstStyle + "'>" + groupName + "</td>";
+          FillTheRow(arr,rowCnt,group);
+          rows += "<tr>" + mit + "</tr>";
+          rowCnt++;
+        }
+
+        // header: name and period title, one cell per unit, the hours of each day in the week view
+        reason = 70;
+        CultureInfo hc = CultureInfo.CurrentCulture;
+        if (invariantHeader) {
+          hc = CultureInfo.InvariantCulture;
+        }
+        string periodTitle = "";
+        if (curView == 1) {
+          periodTitle = date1.ToString("D",hc);
+        } else if (curView == 2) {
+          periodTitle = localeString[1] + " " + date1.ToString("d",hc);
+          if (weekNumbers > 0) {
+            periodTitle += " (" + localeString[13] + " " + hc.Calendar.GetWeekOfYear(date1,CalendarWeekRule.FirstFourDayWeek,DayOfWeek.Monday) + ")";
+          }
+        } else if (curView == 3) {
+          periodTitle = date1.ToString("MMMM yyyy",hc);
+        } else if (curView == 4) {
+          periodTitle = date1.ToString("MMMM yyyy",hc) + " - " + date1.AddMonths(11).ToString("MMMM yyyy",hc);
+        } else {
+          periodTitle = localeString[12] + " Q" + (quarter + 1) + " " + date1.Year;
+        }
+        string unitHeaders = "";
+        for (int r = 0; r < nUnits; r++) {
+          string unit = "";
+          if (curView == 1) {
+            unit = (r + _StartHour).ToString("00") + ":00";
+            if (_AmPm) {
+              unit = date1.AddHours(r + _StartHour).ToString("h tt",hc);
+            }
+          } else if (curView == 2) {
+            unit = date1.AddDays(r).ToString(weekViewDayHeaderFormat,hc);
+          } else if (curView == 3) {
+            unit = date1.AddDays(r).Day.ToString();
+            if (showWeekdayNames) {
+              unit += "<br>" + date1.AddDays(r).ToString("ddd",hc);
+            }
+          } else if (curView == 4) {
+            unit = date1.AddMonths(r).ToString("MMM",hc);
+          } else {
+            unit = date1.AddDays(7 * r).ToString("d MMM",hc);
+            if (weekNumbers > 0) {
+              unit = localeString[13] + " " + hc.Calendar.GetWeekOfYear(date1.AddDays(7 * r),CalendarWeekRule.FirstFourDayWeek,DayOfWeek.Monday);
+            }
+          }
+          unitHeaders += "<th style='" + dayHeaderStyle + ";min-width:" + minWidth + "'>" + unit + "</th>";
+        }
+        int headerRows = 2;
+        string hourMarkers = "";
+        if (_ShowHourMarkers && curView == 2) {
+          headerRows = 3;
+          string hours = "";
+          for (int h = _StartHour; h <= _EndHour; h++) {
+            hours += "<td style='font-size:8px;border-left:1px solid #ccc'>" + h + "</td>";
+          }
+          for (int r = 0; r < nUnits; r++) {
+            hourMarkers += "<th style='" + dayHeaderStyle + "'><table width=100% cellpadding=0 cellspacing=0><tr>" + hours + "</tr></table></th>";
+          }
+          hourMarkers = "<tr>" + hourMarkers + "</tr>";
+        }
+        string nameStyle = nameHeaderStyle;
+        if (string.IsNullOrEmpty(nameStyle)) {
+          nameStyle = headerStyle;
+        }
+        firstColumnWidth = lookupWidth;
+        if (string.IsNullOrEmpty(firstColumnWidth)) {
+          firstColumnWidth = "15";
+        }
+        string table = "<table class=AETLtable width=100% cellpadding=0 cellspacing=0><thead><tr><th rowspan=" + headerRows + " width=" + firstColumnWidth + "% style='" + nameStyle + "'>" + localeString[0] + "</th>";
+        table += "<th colspan=" + nUnits + " style='" + headerStyle + "'>" + periodTitle + "</th></tr><tr>" + unitHeaders + "</tr>" + hourMarkers + "</thead>";
+        table += "<tbody class=AETLbody>" + rows + "</tbody></table>";
+        lit += table;
+        noErrors = true;
+      } catch (Exception ex) {
+        lit += "<br><b>Error:</b> " + ex.Message + " (" + reason + ")";
+        if (trace)
+        dmp += "<li>" + ex;
+      } finally {
+        if (web != null && !string.IsNullOrEmpty(_SiteName)) {
+          web.Dispose();
+        }
+      }
+    }
+
     private void FillArr (DateTime sd, DateTime ed, string calSubject, string calLocation, int calBusy,string calID,string calExtra,string customColor,DateTime nx,int calAuthor,string calInfo, string[,] arr) {
       reason = 100;
       // arrange Start and End dates into the arrays
@@ -1596,7 +1900,7 @@ namespace DradeTia {
                 maxRes = d[7];
                 info = d[infoColumnIndex];
               } else {
-                cat = -1;
+                cat = -2; // no event here (-1 is an event without a category)
               }
               if (u == _StartHour * 4) {
                 span = 0;
@@ -1612,7 +1916,7 @@ namespace DradeTia {
               if (cat == prevCat && subject == prevSubject) {
                 span++;
               } else {
-                if (prevCat == -1) {
+                if (prevCat == -2) {
                   mit += "<td colspan=" + span + " width=" + (100 * span / nCells) + "%></td>"; 
                 } else {
                   detBtn = "";
@@ -1652,7 +1956,7 @@ namespace DradeTia {
                 span = 1;
               }
             }
-            if (prevCat == -1) {
+            if (prevCat == -2) {
               mit += "<td colspan=" + span + " width=" + (100 * span / nCells) + "%></td>"; 
             } else {
               detBtn = "";
@@ -1711,7 +2015,7 @@ namespace DradeTia {
                 maxRes = d[7];
                 info = d[infoColumnIndex];
               } else {
-                cat = -1;
+                cat = -2;
               }
               if (u == _StartHour) {
                 span = 0;
@@ -1727,7 +2031,7 @@ namespace DradeTia {
               if (cat == prevCat && subject == prevSubject) {
                 span++;
               } else {
-                if (prevCat == -1) {
+                if (prevCat == -2) {
                   mit += "<td colspan=" + span + " width=" + (100 * span / nCells) + "%></td>"; 
                 } else {
                   detBtn = "";
@@ -1772,7 +2076,7 @@ namespace DradeTia {
                 span = 1;
               }
             }
-            if (prevCat == -1) {
+            if (prevCat == -2) {
               mit += "<td colspan=" + span + " width=" + (100 * span / nCells) + "%></td>"; 
             } else {
               detBtn = "";
@@ -1838,7 +2142,7 @@ namespace DradeTia {
                 color = d[4];
                 calId = d[5];
               } else {
-                cat = -1;
+                cat = -2;
               }
               if (w == 0) {
                 span = 0;
@@ -1851,7 +2155,7 @@ namespace DradeTia {
               if (cat == prevCat && subject == prevSubject) {
                 span++;
               } else {
-                if (prevCat == -1) {
+                if (prevCat == -2) {
                   mit += "<td colspan=" + span + " width=" + (100 * span / nCells) + "%></td>"; 
                 } else {
                   detBtn = "";
@@ -1876,7 +2180,7 @@ namespace DradeTia {
                 span = 1;
               }
             }
-            if (prevCat == -1) {
+            if (prevCat == -2) {
               mit += "<td colspan=" + span + " width=" + (100 * span / nCells) + "%></td>"; 
             } else {
               detBtn = "";
@@ -1944,7 +2248,7 @@ namespace DradeTia {
                   startCell = r;
                 }
               } else {
-                cat = -1;
+                cat = -2;
               }
               if (w == 0) {
                 span = 0;
@@ -1958,7 +2262,7 @@ namespace DradeTia {
               if (cat == prevCat && subject == prevSubject) {
                 span++;
               } else {
-                if (prevCat == -1) {
+                if (prevCat == -2) {
                   mit += "<td colspan=" + span + " width=" + (14.286 * span).ToString(nfi) + "%></td>";
                 } else {
                   detBtn = "";
@@ -1994,7 +2298,7 @@ namespace DradeTia {
                 span = 1;
               }
             }
-            if (prevCat == -1) {
+            if (prevCat == -2) {
               mit += "<td colspan=" + span + " width=" + (14.286 * span).ToString(nfi) + "%></td>";
             } else {
               detBtn = "";

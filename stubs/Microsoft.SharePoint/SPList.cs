@@ -63,7 +63,7 @@ namespace Microsoft.SharePoint {
       get {
         foreach (XElement view in list.Elements("View")) {
           if ((string) view.Attribute("Title") == title) {
-            return new SPView(title, (string) view.Element("Query"));
+            return new SPView(title, string.Concat(view.Element("Query").Nodes()));
           }
         }
         throw new ArgumentException("View '" + title + "' does not exist in list '" + (string) list.Attribute("Title") + "'.");

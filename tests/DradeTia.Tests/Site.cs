@@ -12,6 +12,7 @@ namespace DradeTia.Tests {
   // A copy of the example site in a temp folder with the tests' page and list, served by example/run.
   public class Site : IDisposable {
     public static readonly DateTime Today = DateTime.Today;
+    public static readonly DateTime Monday = Today.AddDays(1 - (int) Today.DayOfWeek);
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "dradetia-" + Guid.NewGuid().ToString("N"));
     public readonly string Root;
     private readonly Process run;
@@ -60,7 +61,7 @@ namespace DradeTia.Tests {
     public static string[][] Items() {
       return new[] {
         Item(1, "Standup", Today.AddHours(9), Today.AddHours(10), "Room A", "Meeting", "1;#Ann"),
-        Item(2, "Course", Today.AddDays(1).AddHours(8), Today.AddDays(1).AddHours(12), "Room B", "Training", "2;#Bob"),
+        Item(2, "Course", Monday.AddDays(1).AddHours(8), Monday.AddDays(1).AddHours(12), "Room B", "Training", "2;#Bob"),
         Item(3, "Holiday", Today.AddDays(-40), Today.AddDays(-39), "Room A", "Holiday", "2;#Bob"),
         Item(4, "Review", Today.AddHours(14), Today.AddHours(15), "", "Meeting", "2;#Bob"),
       };
@@ -85,6 +86,46 @@ namespace DradeTia.Tests {
       Process.Start("kill", run.Id.ToString()).WaitForExit();
       run.WaitForExit(10000);
       Directory.Delete(Dir, true);
+    }
+  }
+
+  // Reads the rendered timeline as a person would look at it.
+  public static class Timeline {
+    public static string PeriodTitle(string page) {
+      return Regex.Match(page, "<th colspan=\\d+ style='[^']*'>([^<]*)</th>").Groups[1].Value;
+    }
+
+    public static string[] Rows(string page) {
+      MatchCollection names = Regex.Matches(page, "<td class=AETLfirstcolumn[^>]*>([^<]*)</td>");
+      string[] rows = new string[names.Count];
+      for (int i = 0; i < rows.Length; i++) {
+        rows[i] = names[i].Groups[1].Value;
+      }
+      return rows;
+    }
+
+    // where the bar whose tooltip holds the text stands in the group's row: "unit,cell" (cell within the unit), or ""
+    public static string Bar(string page, string group, string text) {
+      int start = page.IndexOf(">" + group + "</td>");
+      if (start < 0) {
+        return "";
+      }
+      int end = page.IndexOf("<td class=AETLfirstcolumn", start);
+      if (end < 0) {
+        end = page.IndexOf("</tbody>", start);
+      }
+      string[] units = Regex.Split(page.Substring(start, end - start), "<td class=.?AETLq?cell");
+      for (int u = 1; u < units.Length; u++) {
+        int cell = 0;
+        foreach (Match td in Regex.Matches(units[u], "<td ([^>]*)>")) {
+          if (Regex.IsMatch(td.Value, "title='[^']*" + text)) {
+            return (u - 1) + "," + cell;
+          }
+          Match span = Regex.Match(td.Value, "colspan=(\\d+)");
+          cell += span.Success ? int.Parse(span.Groups[1].Value) : 1;
+        }
+      }
+      return "";
     }
   }
 
