@@ -77,7 +77,8 @@ namespace DradeTia.Tests {
         + "<View Title='Meetings'><Query><Where><Eq><FieldRef Name='Category'/><Value Type='Text'>Meeting</Value></Eq></Where></Query></View>";
       foreach (string[] i in items) {
         xml += "<Item ID='" + i[0] + "' Title='" + i[1] + "' EventDate='" + i[2] + "' EndDate='" + i[3] + "' Location='" + i[4]
-          + "' Category='" + i[5] + "' Author='" + i[6] + "' Rank='" + (10 - int.Parse(i[0])) + "'/>";
+          + "' Category='" + i[5] + "' Author='" + i[6] + "' Rank='" + (10 - int.Parse(i[0])) + "' Progress='" + int.Parse(i[0]) / 4.0
+          + "' Due='" + DateTime.Parse(i[2]).AddHours(2).ToString("s") + "'/>";
       }
       File.WriteAllText(Path.Combine(Dir, "App_Data", "site.xml"), xml + "</List></Web></Site>");
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DradeTia.Tests {
@@ -48,7 +49,7 @@ namespace DradeTia.Tests {
       Assert.Contains(">7 AM</th>", page);
       Assert.Equal("2,0", Timeline.Bar(page, "Room A", "Standup"));
       Assert.Equal("7,0", Timeline.Bar(page, "", "Review"));
-      Assert.Contains("background-color:#112233' width=25% title='09:00 - 10:00\nStandup\nRoom A\n(Meeting)'", page);
+      Assert.Contains("background-color:#112233' width=25% title='" + Today.AddHours(9).ToString("t") + " - " + Today.AddHours(10).ToString("t") + "\nStandup\nRoom A\n(Meeting)'", page);
       Assert.Contains("#445566'>&nbsp;</div></td><td>&nbsp;Training&nbsp;", page);
       string military = new User(site).Get("Test.aspx?DefaultView=Day&AmPm=false&StartHour=9&EndHour=12");
       Assert.Contains(">09:00</th>", military);
@@ -82,6 +83,22 @@ namespace DradeTia.Tests {
       string year = new User(site).Get("Test.aspx?DefaultView=Year&ViewName=Meetings");
       Assert.Equal("January " + Today.Year + " - December " + Today.Year, Timeline.PeriodTitle(year));
       Assert.Equal((Today.Month - 1) + "," + Math.Min(Today.Day / 7, 3), Timeline.Bar(year, "Calendar", "Review"));
+    }
+
+    [Fact]
+    public void ItemColumnsAndStylesShapeTheBars() {
+      string day = new User(site).Get("Test.aspx?DefaultView=Day&Tooltip={Title} in {Location}&Options=endtime=Due|infocolumn=Location|showinfo=1");
+      string time = Today.AddHours(9).ToString("t") + " - " + Today.AddHours(11).ToString("t");
+      Assert.Contains("title='" + time + "\nStandup\nRoom A\nStandup in Room A'", day);
+      Assert.Equal(8, Regex.Matches(day, "title='" + time).Count); // eight quarter hours
+      Assert.Contains("px'>Room A</div>", day);
+      string whole = new User(site).Get("Test.aspx?DefaultView=Day&Options=starttime=Due|includeenddate=1|extracolumn=Rank");
+      Assert.Contains("title='" + Today.ToShortDateString() + " " + Today.AddHours(11).ToShortTimeString() + " - " + Today.AddDays(1).ToShortDateString() + " " + Today.ToShortTimeString() + "\nStandup\nRoom A\n9'", whole);
+      Assert.Contains("background-color:rgba(255, 100, 0, 1)", new User(site).Get("Test.aspx?DefaultView=Day&Category=Progress&Options=gradient=1"));
+      string month = new User(site).Get("Test.aspx?GroupBy=Location&AlternateRowColors=true&Options=todaycolor=%23abcdef|weekendcolor=%23fedcba");
+      Assert.Contains("AETLtoday' style='border-right:1px solid silver;border-bottom:1px solid gray;background-color:#abcdef'", month);
+      Assert.Contains("AETLweekend' style='border-right:1px solid silver;border-bottom:1px solid gray;background-color:#fedcba'", month);
+      Assert.Contains("<td class=AETLfirstcolumn style='border-right:1px solid silver;border-bottom:1px solid gray;background-color:#f4f4f4'>Room A", month);
     }
 
     [Fact]
