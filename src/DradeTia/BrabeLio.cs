@@ -15,6 +15,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Administration;
 
@@ -1147,7 +1148,19 @@ namespace DradeTia {
           query = new SPQuery(list.Views[viewName]);
         }
         query.RowLimit = rowLimit;
-        SPListItemCollection items = list.GetItems(query);
+        string cacheKey = "AETL|" + _SiteName + "|" + _ListName + "|" + viewName;
+        SPListItemCollection items = null;
+        if (_CacheDuration > 0) {
+          items = (SPListItemCollection) HttpRuntime.Cache[cacheKey];
+        }
+        if (items == null) {
+          items = list.GetItems(query);
+          if (_CacheDuration > 0) {
+            HttpRuntime.Cache.Insert(cacheKey,items,null,DateTime.Now.AddMinutes(_CacheDuration),System.Web.Caching.Cache.NoSlidingExpiration);
+          }
+        } else if (trace) {
+          dmp += "<li>Items from the cache";
+        }
         if (trace)
         dmp += "<li>Items=" + items.Count;
 
@@ -1187,6 +1200,28 @@ namespace DradeTia {
         cellStyAlt = cellStyle + ";background-color:#f4f4f4";
         todayStyAlt = cellStyAlt + ";background-color:" + todayColor;
         weekendStyAlt = cellStyAlt + ";background-color:" + weekendColor;
+
+        // links to the items and to the new item form
+        sourceUrl = "Source=" + SPEncode.UrlEncode(Page.Request.Url.PathAndQuery);
+        if (useDetailView != "0") {
+          detailsViewURL = detailViewTemplate;
+          if (string.IsNullOrEmpty(detailsViewURL)) {
+            detailsViewURL = list.DefaultDisplayFormUrl + "?";
+          }
+        }
+        editFormUrl = editFormTemplate;
+        if (_AddNewItem) {
+          newFormUrl = newFormTemplate;
+          if (string.IsNullOrEmpty(newFormUrl)) {
+            newFormUrl = list.DefaultNewFormUrl + "?";
+          }
+          newFormUrl += sourceUrl + "&" + dayUrlParameter + "=" + curDate.ToShortDateString() + " ";
+          if (addNewLink != null) {
+            addNewLink.Text = "<a href='#' onclick=\"javascript:function tdql2(){SP.UI.ModalDialog.showModalDialog({url:'" + newFormUrl + "', title:'" + localeString[4] + "', dialogReturnValueCallback:AETLRefreshCallback})}tdql2();return false;\">" + localeString[3] + "</a>";
+          }
+        }
+        if (trace)
+        dmp += "<li>Links=" + detailsViewURL + "|" + editFormUrl + "|" + newFormUrl;
 
         // categories: Name=color;Name=color
         category = _Category;
@@ -1243,6 +1278,7 @@ namespace DradeTia {
         // fill the rows
         reason = 60;
         string rows = "";
+        string prtRows = "";
         foreach (string group in groupNames) {
           List<SPListItem> rowItems = groups[group];
           rowItems.Sort(delegate(SPListItem a, SPListItem b) {
@@ -1297,6 +1333,9 @@ namespace DradeTia {
           mit = "<td class=AETLfirstcolumn style='" + firstStyle + "'>" + groupName + "</td>";
           FillTheRow(arr,rowCnt,group);
           rows += "<tr>" + mit + "</tr>";
+          if (curView == 1) {
+            prtRows += "<b>" + groupName + "</b><ul>" + prtRow + "</ul>";
+          }
           rowCnt++;
         }
 
@@ -1370,6 +1409,11 @@ namespace DradeTia {
         string table = "<table class=AETLtable width=100% cellpadding=0 cellspacing=0><thead><tr><th rowspan=" + headerRows + " width=" + firstColumnWidth + "% style='" + nameStyle + "'>" + localeString[0] + "</th>";
         table += "<th colspan=" + nUnits + " style='" + headerStyle + "'>" + periodTitle + "</th></tr><tr>" + unitHeaders + "</tr>" + hourMarkers + "</thead>";
         table += "<tbody class=AETLbody>" + rows + "</tbody></table>";
+        prt = table + prtRows;
+        prtHeader = prtHeader.Replace("{date}",periodTitle);
+        if (scrollBar) {
+          table = "<div style='overflow-x:auto;width:" + scrollBarWidth + "px'>" + table + "</div>";
+        }
         lit += table;
         noErrors = true;
       } catch (Exception ex) {
