@@ -1233,6 +1233,35 @@ namespace DradeTia {
           }
         }
 
+        // property filter Column=Value: {0} from the Field connection, {n} from the filter provider 'Filter Value {n}'
+        string filterColumn = "";
+        List<string> filterValues = new List<string>();
+        int fpos = _PropertyFilter.IndexOf('=');
+        if (fpos > 0) {
+          filterColumn = _PropertyFilter.Substring(0,fpos);
+          filterValues.Add(_PropertyFilter.Substring(fpos+1));
+          if (!string.IsNullOrEmpty(myConnField)) {
+            filterValues[0] = filterValues[0].Replace("{0}",myConnField);
+          }
+          foreach (IFilterValues filterProvider in filterProviders) {
+            if (filterProvider != null && filterProvider.ParameterValues != null && filterProvider.ParameterValues.Count > 0) {
+              string placeholder = filterProvider.ParameterName.Replace("Filter Value ","");
+              List<string> expanded = new List<string>();
+              foreach (string filterValue in filterValues) {
+                foreach (string providerValue in filterProvider.ParameterValues) {
+                  expanded.Add(filterValue.Replace(placeholder,providerValue));
+                }
+              }
+              filterValues = expanded;
+            }
+          }
+          if (Regex.IsMatch(filterValues[0],"\\{\\d\\}")) {
+            filterColumn = ""; // no value for a placeholder: all items
+          }
+          if (trace)
+          dmp += "<li>PropertyFilter=" + filterColumn + "=" + string.Join(";",filterValues.ToArray());
+        }
+
         // group the items into rows
         reason = 50;
         string startColumn = "EventDate";
@@ -1246,6 +1275,9 @@ namespace DradeTia {
         Dictionary<string, List<SPListItem>> groups = new Dictionary<string, List<SPListItem>>();
         List<string> groupNames = new List<string>();
         foreach (SPListItem item in items) {
+          if (filterColumn != "" && !filterValues.Contains(Convert.ToString(item[filterColumn]))) {
+            continue;
+          }
           string group = list.Title;
           if (!string.IsNullOrEmpty(_GroupBy)) {
             group = Convert.ToString(item[_GroupBy]);
