@@ -457,6 +457,11 @@ namespace DradeTia {
       return qm;
     }
 
+    private int weekOfYear(DateTime day) {
+      // week number, weeks starting on Monday, the first one holding four days of the year
+      return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(day,CalendarWeekRule.FirstFourDayWeek,DayOfWeek.Monday);
+    }
+
     [ConnectionConsumer("Field")]
     public void SetConnectionInterface(IWebPartField provider) {
       myProvider = provider;
@@ -1383,7 +1388,7 @@ namespace DradeTia {
         } else if (curView == 2) {
           periodTitle = localeString[1] + " " + date1.ToString("d",hc);
           if (weekNumbers > 0) {
-            periodTitle += " (" + localeString[13] + " " + hc.Calendar.GetWeekOfYear(date1,CalendarWeekRule.FirstFourDayWeek,DayOfWeek.Monday) + ")";
+            periodTitle += " (" + localeString[13] + " " + weekOfYear(date1) + ")";
           }
         } else if (curView == 3) {
           periodTitle = date1.ToString("MMMM yyyy",hc);
@@ -1412,7 +1417,7 @@ namespace DradeTia {
           } else {
             unit = date1.AddDays(7 * r).ToString("d MMM",hc);
             if (weekNumbers > 0) {
-              unit = localeString[13] + " " + hc.Calendar.GetWeekOfYear(date1.AddDays(7 * r),CalendarWeekRule.FirstFourDayWeek,DayOfWeek.Monday);
+              unit = localeString[13] + " " + weekOfYear(date1.AddDays(7 * r));
             }
           }
           unitHeaders += "<th style='" + dayHeaderStyle + ";min-width:" + minWidth + "'>" + unit + "</th>";
