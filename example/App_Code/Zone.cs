@@ -1,11 +1,13 @@
 // Stand-in for the SharePoint host's part on the example page (WebPartManager, WebPartZone, EditorZone and
 // the connected web parts), which Mono does not have. It renders each web part inside its zone, shows the
 // editor parts with ?edit=1, wires ?field=X and ?filter1=A;B .. ?filter9= as connection providers, and
-// keeps each part's InstallDate in Application state (the host's personalization store).
+// keeps each part's InstallDate in App_Data/InstallDates.txt (the host's personalization store).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -15,6 +17,7 @@ using Microsoft.SharePoint.WebPartPages;
 
 namespace Example {
   public class Zone : Control {
+    private const string InstallDates = "~/App_Data/InstallDates.txt"; // one line a part: its key, a tab and its InstallDate
     private List<EditorPart> editors = new List<EditorPart>();
 
     protected override void OnLoad(EventArgs e) {
@@ -24,9 +27,9 @@ namespace Example {
         if (part == null) {
           continue;
         }
-        object installDate = Page.Application[InstallDateKey(part)];
+        string installDate = StoredInstallDate(part);
         if (installDate != null) {
-          part.InstallDate = (DateTime) installDate;
+          part.InstallDate = DateTime.Parse(installDate, CultureInfo.InvariantCulture);
         }
         string field = Page.Request.QueryString["field"];
         if (field != null) {
@@ -51,6 +54,18 @@ namespace Example {
       return Page.Request.Path + "|" + part.ID + "|InstallDate";
     }
 
+    private string StoredInstallDate(BrabeLio part) {
+      string file = Page.Server.MapPath(InstallDates);
+      if (File.Exists(file)) {
+        foreach (string line in File.ReadAllLines(file)) {
+          if (line.StartsWith(InstallDateKey(part) + "\t")) {
+            return line.Substring(line.IndexOf('\t') + 1);
+          }
+        }
+      }
+      return null;
+    }
+
     protected override void Render(HtmlTextWriter writer) {
       MethodInfo renderContents = typeof(WebControl).GetMethod("RenderContents", BindingFlags.Instance | BindingFlags.NonPublic);
       List<Control> parts = new List<Control>();
@@ -64,8 +79,9 @@ namespace Example {
           c.RenderControl(writer);
           continue;
         }
-        if (part is BrabeLio) {
-          Page.Application[InstallDateKey((BrabeLio) part)] = ((BrabeLio) part).InstallDate;
+        BrabeLio timeline = part as BrabeLio;
+        if (timeline != null && timeline.InstallDate != DateTime.MinValue && StoredInstallDate(timeline) == null) {
+          File.AppendAllText(Page.Server.MapPath(InstallDates), InstallDateKey(timeline) + "\t" + timeline.InstallDate.ToString("s") + "\n");
         }
         writer.Write("<div id=\"" + part.ClientID + "\" class=\"" + part.CssClass + "\">");
         renderContents.Invoke(part, new object[] {writer});

@@ -1095,8 +1095,8 @@ namespace DradeTia {
       if (trace)
       dmp += "<li><b>OnPreRender</b>"; // dump
 
-      // evaluation period: 30 days from the first use
-      if (_InstallDate == DateTime.MinValue) {
+      // evaluation period: 30 days from the first use, a date later than today counts as today
+      if (_InstallDate == DateTime.MinValue || _InstallDate.Date > DateTime.Today) {
         _InstallDate = DateTime.Today;
         try {
           this.SetPersonalizationDirty();

@@ -15,7 +15,7 @@ namespace DradeTia.Tests {
     public static readonly DateTime Monday = Today.AddDays(1 - (int) Today.DayOfWeek);
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "dradetia-" + Guid.NewGuid().ToString("N"));
     public readonly string Root;
-    private readonly Process run;
+    private Process run;
 
     public Site() {
       string bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -35,11 +35,15 @@ namespace DradeTia.Tests {
         File.Copy(Path.Combine(bin, dll), Path.Combine(Dir, "bin", dll));
       }
       WriteList(Items());
+      Start();
+    }
+
+    private void Start() {
       TcpListener free = new TcpListener(IPAddress.Loopback, 0);
       free.Start();
       Port = ((IPEndPoint) free.LocalEndpoint).Port % 20000 + 20000;
       free.Stop();
-      run = Process.Start(new ProcessStartInfo("bash", Path.Combine(example, "run") + " " + Port + " " + Dir) {UseShellExecute = false});
+      run = Process.Start(new ProcessStartInfo("bash", Path.Combine(Root, "example", "run") + " " + Port + " " + Dir) {UseShellExecute = false});
       Stopwatch wait = Stopwatch.StartNew();
       while (true) {
         try {
@@ -53,6 +57,17 @@ namespace DradeTia.Tests {
         }
         Thread.Sleep(1000);
       }
+    }
+
+    private void Stop() {
+      Process.Start("kill", run.Id.ToString()).WaitForExit();
+      run.WaitForExit(10000);
+    }
+
+    // stops the host and starts it again on the same site folder
+    public void Restart() {
+      Stop();
+      Start();
     }
 
     public int Port {get; private set;}
@@ -84,8 +99,7 @@ namespace DradeTia.Tests {
     }
 
     public void Dispose() {
-      Process.Start("kill", run.Id.ToString()).WaitForExit();
-      run.WaitForExit(10000);
+      Stop();
       Directory.Delete(Dir, true);
     }
   }

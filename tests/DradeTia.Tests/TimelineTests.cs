@@ -18,6 +18,7 @@ namespace DradeTia.Tests {
       string fresh = new User(site).Get("Test.aspx?ID=fresh");
       Assert.Contains("class=AETLtable", fresh);
       Assert.Contains("Evaluation period: 30 days left", fresh);
+      Assert.Contains("Evaluation period: 30 days left", new User(site).Get("Test.aspx?ID=future&InstallDate=" + Today.AddDays(400).ToString("s")));
       string later = new User(site).Get("Test.aspx?ID=later&InstallDate=" + Today.AddDays(-29).ToString("s"));
       Assert.Contains("Evaluation period: 1 days left", later);
       string ended = new User(site).Get("Test.aspx?ID=ended&InstallDate=" + Today.AddDays(-30).ToString("s") + "&LicenseKey=ABCD-1234&edit=1");
@@ -29,6 +30,8 @@ namespace DradeTia.Tests {
     [Fact]
     public void TheHostKeepsTheInstallDateBetweenRequests() {
       new User(site).Get("Test.aspx?ID=kept&InstallDate=" + Today.AddDays(-40).ToString("s"));
+      Assert.Contains("The evaluation period has ended", new User(site).Get("Test.aspx?ID=kept"));
+      site.Restart();
       Assert.Contains("The evaluation period has ended", new User(site).Get("Test.aspx?ID=kept"));
     }
 
