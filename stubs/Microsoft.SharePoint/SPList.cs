@@ -63,7 +63,7 @@ namespace Microsoft.SharePoint {
       get {
         foreach (XElement view in list.Elements("View")) {
           if ((string) view.Attribute("Title") == title) {
-            return new SPView(title, string.Concat(view.Element("Query").Nodes()));
+            return new SPView(string.Concat(view.Element("Query").Nodes()));
           }
         }
         throw new ArgumentException("View '" + title + "' does not exist in list '" + (string) list.Attribute("Title") + "'.");
@@ -72,12 +72,10 @@ namespace Microsoft.SharePoint {
   }
 
   public class SPView {
-    public SPView(string title, string query) {
-      Title = title;
+    public SPView(string query) {
       Query = query;
     }
 
-    public string Title {get; private set;}
     public string Query {get; private set;}
   }
 

@@ -13,7 +13,7 @@ namespace Microsoft.SharePoint {
       Lists = new SPListCollection(this, web);
       XElement user = web.Element("User");
       if (user != null) {
-        CurrentUser = new SPUser((int) user.Attribute("ID"), (string) user.Attribute("Name"));
+        CurrentUser = new SPUser((int) user.Attribute("ID"));
       }
     }
 
@@ -51,12 +51,10 @@ namespace Microsoft.SharePoint {
   }
 
   public class SPUser {
-    public SPUser(int id, string name) {
+    public SPUser(int id) {
       ID = id;
-      Name = name;
     }
 
     public int ID {get; private set;}
-    public string Name {get; private set;}
   }
 }
