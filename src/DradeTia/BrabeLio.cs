@@ -492,7 +492,7 @@ namespace DradeTia {
       }
       dmp += "<li><b>OnLoad</b>"; // dump
       SPVersion = SPFarm.Local.BuildVersion.Major;
-      string browserUserAgent = System.Web.HttpContext.Current.Request.UserAgent.ToLower();
+      string browserUserAgent = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToLower();
       dmp += "<br>UA=" + browserUserAgent;
       if (SPVersion == 14 && _Options.Contains("scrollbar=") && !browserUserAgent.Contains("chrome/") && !_Options.Contains("IE10=0")) {
         dmp += "<br>setting IE10 Mode..";
@@ -2533,7 +2533,7 @@ namespace DradeTia {
 
       if (_PrintButton) {
         // build the print window
-        string uag = System.Web.HttpContext.Current.Request.UserAgent.ToLower();
+        string uag = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToLower();
         string uagOverride = System.Web.HttpContext.Current.Request.QueryString["useragent"];
         if (!string.IsNullOrEmpty(uagOverride)) {
           uag = uagOverride;
