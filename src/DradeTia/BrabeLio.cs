@@ -962,8 +962,8 @@ namespace DradeTia {
                 Vnames[j] = vName.Substring(0,pos);
                 vName = vName.Substring(pos+1); // display name
               }
-              string ontab = " ONCLICK=\"javascript:__doPostBack(\'" + this.ID + "\', \'AETLTab_" + Vnames[j] + "\');javascript:return false;\"";
-              viewTabs += "<td id='AETLtab" + this.ID + "_" + Vnames[j].Replace(" ","").Replace(".","").Replace(":","_").Replace("(","").Replace(")","") + "' title='select View..' class=AETLTab style='" + tabCss + "'" + ontab + ">" + vName + "</td>";   
+              string ontab = " ONCLICK=\"javascript:__doPostBack(\'" + this.ID + "\', \'AETLTab_" + JsStringEncode(Vnames[j]) + "\');javascript:return false;\"";
+              viewTabs += "<td id='AETLtab" + this.ID + "_" + HttpUtility.HtmlEncode(Vnames[j].Replace(" ","").Replace(".","").Replace(":","_").Replace("(","").Replace(")","")) + "' title='select View..' class=AETLTab style='" + tabCss + "'" + ontab + ">" + HttpUtility.HtmlEncode(vName) + "</td>";   
           }
         }
       }
@@ -1222,7 +1222,7 @@ namespace DradeTia {
           }
           newFormUrl += sourceUrl + "&" + dayUrlParameter + "=" + curDate.ToShortDateString() + " ";
           if (addNewLink != null) {
-            addNewLink.Text = "<a href='#' onclick=\"javascript:function tdql2(){SP.UI.ModalDialog.showModalDialog({url:'" + newFormUrl + "', title:'" + localeString[4] + "', dialogReturnValueCallback:AETLRefreshCallback})}tdql2();return false;\">" + localeString[3] + "</a>";
+            addNewLink.Text = "<a href='#' onclick=\"javascript:function tdql2(){SP.UI.ModalDialog.showModalDialog({url:'" + newFormUrl + "', title:'" + JsStringEncode(localeString[4]) + "', dialogReturnValueCallback:AETLRefreshCallback})}tdql2();return false;\">" + localeString[3] + "</a>";
           }
         }
         if (trace)
@@ -1895,13 +1895,13 @@ namespace DradeTia {
                       calMaxRes = d[7];
                     }
                     string clickMenu = editFormUrl + d[5] + "&resource=" + groupUrl + "&group=" + groupName + "&max=" + calMaxRes;
-                    href = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                    href = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                     brdr += "cursor:pointer;";
                   } else if (!string.IsNullOrEmpty(detailsViewURL)) {
                     if (isSPFx) {
                         href = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + d[5] + "');\" href='#'";
                     } else {
-                        href = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + d[5] + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                        href = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + d[5] + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                     }
                     brdr += "cursor:pointer;";
                   }
@@ -1944,7 +1944,7 @@ namespace DradeTia {
                   } else {
                   fillForm += tUrl; 
                   }
-                  resVal = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + fillForm + "', title:'" + localeString[4] + ": " + groupName + "', dialogReturnValueCallback:function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();\"";
+                  resVal = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + fillForm + "', title:'" + JsStringEncode(localeString[4] + ": " + groupName) + "', dialogReturnValueCallback:function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();\"";
                 }
                 mit += "<td style='" + subBrdr + "' width=25% title='" + dateVal + "' " + resVal + ">&nbsp;</td>";
               }
@@ -2009,13 +2009,13 @@ namespace DradeTia {
                         calMaxRes = prevMaxRes;
                       }
                       string clickMenu = editFormUrl + prevId + "&resource=" + groupUrl + "&group=" + groupName + "&max=" + calMaxRes;
-                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                       m += "cursor:pointer;";
                     } else if (!string.IsNullOrEmpty(detailsViewURL)) {
                       if (isSPFx) {
                           detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + prevId + "');\" href='#'";
                       } else {
-                          detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                          detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                       }
                       m = "cursor:pointer;";
                     }
@@ -2049,13 +2049,13 @@ namespace DradeTia {
                     calMaxRes = maxRes;
                   }
                   string clickMenu = editFormUrl + calId + "&resource=" + groupUrl + "&group=" + groupName + "&max=" + calMaxRes;
-                  detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                  detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                   m += "cursor:pointer;";
                 } else if (!string.IsNullOrEmpty(detailsViewURL)) {
                   if (isSPFx) {
                       detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + calId + "');\" href='#'";  
                   } else {
-                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                   }
                   m = "cursor:pointer;";
                 }
@@ -2124,13 +2124,13 @@ namespace DradeTia {
                         calMaxRes = prevMaxRes;
                       }
                       string clickMenu = editFormUrl + prevId + "&resource=" + groupUrl + "&group=" + groupName + "&max=" + calMaxRes;
-                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                       m += "cursor:pointer;";
                     } else if (!string.IsNullOrEmpty(detailsViewURL)) {
                       if (isSPFx) {
                           detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + prevId + "');\" href='#'";  
                       } else {
-                          detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                          detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                       }
                       m = "cursor:pointer;";
                     }
@@ -2169,13 +2169,13 @@ namespace DradeTia {
                     calMaxRes = maxRes;
                   }
                   string clickMenu = editFormUrl + calId + "&resource=" + groupUrl + "&group=" + groupName + "&max=" + calMaxRes;
-                  detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                  detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + clickMenu + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                   m += "cursor:pointer;";
                 } else if (!string.IsNullOrEmpty(detailsViewURL)) {
                   if (isSPFx) {
                       detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + calId + "');\" href='#'";
                   } else {
-                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                      detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                   }
                   m = "cursor:pointer;";
                 }
@@ -2245,7 +2245,7 @@ namespace DradeTia {
                     if (isSPFx) {
                         detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + prevId + "');\" href='#'";
                     } else {
-                        detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                        detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                     }
                     m = "cursor:pointer;";
                   }
@@ -2270,7 +2270,7 @@ namespace DradeTia {
                 if (isSPFx) {
                     detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + calId + "');\" href='#'";
                 } else {
-                    detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                    detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                 }
                 m = "cursor:pointer;";
               }
@@ -2352,7 +2352,7 @@ namespace DradeTia {
                     if (isSPFx) {
                         detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + prevId + "');\" href='#'";
                     } else {
-                        detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                        detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + prevId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                     }
                     m = "cursor:pointer;";
                   }
@@ -2388,7 +2388,7 @@ namespace DradeTia {
                 if (isSPFx) {
                     detBtn = "onclick=\"openItem('" + detailsViewURL + sourceUrl + dvID + calId + "');\" href='#'";
                 } else {
-                    detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + localeString[11] + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
+                    detBtn = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailsViewURL + sourceUrl + dvID + calId + "', title:'" + JsStringEncode(localeString[11]) + "', dialogReturnValueCallback:aetlwpRefreshCallback})}tdql1();\"";
                 }
                 m += "cursor:pointer;";
               }
@@ -2517,7 +2517,7 @@ namespace DradeTia {
             if (fulltrace) {
             modalScript += "alert(returnValue);\n";
             }
-            modalScript += "  if (typeof returnValue === 'undefined' || (returnValue != null && returnValue != '0')) location.href = '" + HttpContext.Current.Request.Url.PathAndQuery + "';\n";
+            modalScript += "  if (typeof returnValue === 'undefined' || (returnValue != null && returnValue != '0')) location.href = '" + JsStringEncode(HttpContext.Current.Request.Url.PathAndQuery) + "';\n";
             modalScript += "};\n";
             modalScript += "function AETLRefreshCallback(dialogResult, returnValue) {\n";
             if (fulltrace) {
@@ -2615,9 +2615,10 @@ namespace DradeTia {
         cssStyle = verticalScrollStyle + cssStyle;
       }
       if (hasViewTabs && !String.IsNullOrEmpty(selViewName)) {
-        cssStyle += " #AETLtab" + this.ID + "_" + selViewName.Replace(" ","").Replace(".","").Replace(":","_").Replace("(","").Replace(")","") + " {" + activeTab + "} ";
+        string tabId = JsStringEncode(selViewName.Replace(" ","").Replace(".","").Replace(":","_").Replace("(","").Replace(")","")).Replace("\\u","\\00"); // css escapes \00hhhh
+        cssStyle += " #AETLtab" + this.ID + "_" + tabId + " {" + activeTab + "} ";
         if (!string.IsNullOrEmpty(activeTabText)) {
-        cssStyle += "#AETLtab" + this.ID + "_" + selViewName.Replace(" ","") + " A {" + activeTabText + "}";
+        cssStyle += "#AETLtab" + this.ID + "_" + tabId + " A {" + activeTabText + "}";
         }
       }
       if (curView == 5) {

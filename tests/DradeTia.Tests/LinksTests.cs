@@ -13,9 +13,12 @@ namespace DradeTia.Tests {
 
     [Fact]
     public void EventBarsOpenTheItemsDisplayForm() {
-      string page = new User(site).Get("Test.aspx?DefaultView=Month");
-      Assert.Contains(Dialog + "/sites/team/Lists/Calendar/DispForm.aspx?Source=%2FTest.aspx%3FDefaultView%3DMonth&ID=1', title:'Details'", page);
+      string page = new User(site).Get("Test.aspx?DefaultView=Month&note=Ann's");
+      Assert.Contains(Dialog + "/sites/team/Lists/Calendar/DispForm.aspx?Source=%2FTest.aspx%3FDefaultView%3DMonth%26note%3DAnn%27s&ID=1', title:'Details'", page);
       Assert.Contains("function aetlwpRefreshCallback", page);
+      Assert.Contains("location.href = '\\u002fTest.aspx\\u003fDefaultView\\u003dMonth\\u0026note\\u003dAnn\\u0027s';", page);
+      Assert.Contains("title:'Détails\\u0020de\\u0020l\\u0027événement'", new User(site).Get("Test.aspx?DefaultView=Month&Localization="
+        + "Nom;Semaine du;journée;Ajouter;Nouvel élément;Jour;Semaine;Mois;Année;Aujourd'hui;Imprimer;Détails de l'événement;Trimestre;Semaine"));
     }
 
     [Fact]
@@ -35,8 +38,8 @@ namespace DradeTia.Tests {
     public void AddNewItemOpensTheNewFormOnTheCurrentDateAndTime() {
       string page = new User(site).Get("Test.aspx?DefaultView=Day&AddNewItem=true&Options=urldate=start");
       string form = "/sites/team/Lists/Calendar/NewForm.aspx?Source=%2FTest.aspx%3FDefaultView%3DDay%26AddNewItem%3Dtrue%26Options%3Durldate%3Dstart&start=" + Site.Today.ToShortDateString() + " ";
-      Assert.Contains("<span>" + "<a href='#' onclick=\"javascript:function tdql2(){SP.UI.ModalDialog." + Dialog + form + "', title:'New Item', dialogReturnValueCallback:AETLRefreshCallback})}tdql2();return false;\">Add new item</a></span>", page);
-      Assert.Contains(Dialog + form + "7:15', title:'New Item: Calendar'", page);
+      Assert.Contains("<span>" + "<a href='#' onclick=\"javascript:function tdql2(){SP.UI.ModalDialog." + Dialog + form + "', title:'New\\u0020Item', dialogReturnValueCallback:AETLRefreshCallback})}tdql2();return false;\">Add new item</a></span>", page);
+      Assert.Contains(Dialog + form + "7:15', title:'New\\u0020Item\\u003a\\u0020Calendar'", page);
       Assert.DoesNotContain("Add new item</a>", new User(site).Get("Test.aspx?AddNewItem=true&Options=newitemlink=0"));
     }
 

@@ -89,6 +89,7 @@ namespace DradeTia.Tests {
     public void WriteList(string[][] items) {
       string xml = "<Site><Web Name='' Url='/sites/team'><User ID='1' Name='Ann'/><List Title='Calendar'>"
         + "<View Title='All'><Query></Query></View>"
+        + "<View Title=\"Ann's view\"><Query></Query></View>"
         + "<View Title='Meetings'><Query><Where><Eq><FieldRef Name='Category'/><Value Type='Text'>Meeting</Value></Eq></Where></Query></View>";
       foreach (string[] i in items) {
         xml += "<Item ID='" + i[0] + "' Title='" + i[1] + "' EventDate='" + i[2] + "' EndDate='" + i[3] + "' Location='" + i[4]

@@ -131,6 +131,12 @@ namespace DradeTia.Tests {
       user.PostBack("tl1$AEcalnext.x=1&tl1$AEcalnext.y=1");
       Assert.Contains("#AETLtabtl1_Meetings {", user.PostBack("tl1$AEcalprev.x=1&tl1$AEcalprev.y=1"));
       Assert.Equal("", Timeline.Bar(user.Page, "Calendar", "Course"));
+      string ann = user.Get("Test.aspx?DefaultView=Week&ViewName=All;Ann's view");
+      Assert.Contains("<td id='AETLtabtl1_Ann&#39;sview' title='select View..'", ann);
+      Assert.Contains("__doPostBack('tl1', 'AETLTab_Ann\\u0027s\\u0020view');javascript:return false;\">Ann&#39;s view</td>", ann);
+      string annView = user.PostBack("__EVENTTARGET=tl1&__EVENTARGUMENT=" + Uri.EscapeDataString("AETLTab_Ann's view"));
+      Assert.Contains("#AETLtabtl1_Ann\\000027sview {", annView);
+      Assert.NotEqual("", Timeline.Bar(annView, "Calendar", "Course"));
     }
 
     [Fact]
