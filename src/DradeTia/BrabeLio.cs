@@ -354,14 +354,14 @@ namespace DradeTia {
     private string prt = "";
     private string prtRow = "";
     private string prtHeader = "{date}";
-    private bool toltipShowLocation = true;
+    private bool tooltipShowLocation = true;
     private string weekViewDayHeaderFormat = "ddd, dd MMM";
     private string layoutPath = "/_layouts/";
     private string lookupTemplate = "";
     private string lookupWidth = "";
     private string detailViewTemplate = "";
     private string dvID = "&ID=";
-    private int ewsID = 0;
+    private int instanceID = 0;
     private string editFormTemplate = "";
     private string editFormUrl = "";
     private int SPVersion = 0;
@@ -629,8 +629,8 @@ namespace DradeTia {
       base.CreateChildControls();
       dmp += "<li><b>CreateChildControls</b>"; // dump
       AETLInstanceCounter ++;
-      ewsID = AETLInstanceCounter % 99;   // counter of Timeline instances on a page, mod 99
-      dmp += "<li>Instance=" + ewsID;
+      instanceID = AETLInstanceCounter % 99;   // counter of Timeline instances on a page, mod 99
+      dmp += "<li>Instance=" + instanceID;
       SPVersion = SPFarm.Local.BuildVersion.Major;
       SPBuild = SPFarm.Local.BuildVersion.Build;
       dmp += "<li>SP Version=" + SPVersion + "|Build=" + SPBuild;
@@ -765,7 +765,7 @@ namespace DradeTia {
           case "reservations":
             useReservations = (val == "1"); break;
           case "tooltiplocation":
-            toltipShowLocation = (val == "1"); break;
+            tooltipShowLocation = (val == "1"); break;
           case "printtitle":
             prtHeader = val; break;
           case "lookuptemplate":
@@ -1003,19 +1003,19 @@ namespace DradeTia {
         layoutPath = "/_layouts/15/";
       }
       imagePath = layoutPath + "images/DradeTia/";
-      ImageButton arDown = new ImageButton();
-      arDown.ID = "AEcalprev";
-      arDown.ToolTip = "previous..";
-      arDown.ImageUrl = imagePath + "prevbuttonltr.gif";
-      arDown.Click += new ImageClickEventHandler(prevButton_Click);
-      this.Controls.Add(arDown);
+      ImageButton prevButton = new ImageButton();
+      prevButton.ID = "AEcalprev";
+      prevButton.ToolTip = "previous..";
+      prevButton.ImageUrl = imagePath + "prevbuttonltr.gif";
+      prevButton.Click += new ImageClickEventHandler(prevButton_Click);
+      this.Controls.Add(prevButton);
       this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
-      ImageButton arUp = new ImageButton();
-      arUp.ID = "AEcalnext";
-      arUp.ToolTip = "next..";
-      arUp.ImageUrl = imagePath + "nextbuttonltr.gif";
-      arUp.Click += new ImageClickEventHandler(nextButton_Click);
-      this.Controls.Add(arUp);
+      ImageButton nextButton = new ImageButton();
+      nextButton.ID = "AEcalnext";
+      nextButton.ToolTip = "next..";
+      nextButton.ImageUrl = imagePath + "nextbuttonltr.gif";
+      nextButton.Click += new ImageClickEventHandler(nextButton_Click);
+      this.Controls.Add(nextButton);
       this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
       ImageButton dayButton = new ImageButton();
       dayButton.ID = "AEcaldayview";
@@ -1495,11 +1495,11 @@ namespace DradeTia {
       if (!string.IsNullOrEmpty(customColor)) {
         useColor = customColor;
         if (colorGradient) {
-            double ugr = double.Parse(useColor) * 100; 
-            double bg1 = ((ugr > 50 ? 1 - (2 * (ugr - 50) / 100.0) : 1.0) * 255 );
-            double bg2 = ((ugr > 50 ? 1 : (2 * ugr / 100.0)) * 200 );
-            Color colorGR = Color.FromArgb((int) bg1,(int) bg2,0);
-            useColor = "rgba(" + colorGR.R + ", " + colorGR.G + ", " + colorGR.B + ", 1)";
+            double percent = double.Parse(useColor) * 100; 
+            double red = ((percent > 50 ? 1 - (2 * (percent - 50) / 100.0) : 1.0) * 255 );
+            double green = ((percent > 50 ? 1 : (2 * percent / 100.0)) * 200 );
+            Color gradientColor = Color.FromArgb((int) red,(int) green,0);
+            useColor = "rgba(" + gradientColor.R + ", " + gradientColor.G + ", " + gradientColor.B + ", 1)";
         }
       } else if (calBusy >= 0) {
         useColor = (string) catColors[calBusy];
@@ -1512,7 +1512,7 @@ namespace DradeTia {
       }
       if (sd <= date2 && ed >= date1) {
         arrFilled = true;
-        DateTime eding = ed; // remember real end date
+        DateTime realEnd = ed; // the real end date
         if (sd < date1) {
           sd = date1;
         }
@@ -1600,9 +1600,9 @@ namespace DradeTia {
             }
             break;
           case 2: // WEEK View
-            int nowQtr = (sd.Hour * 60 + sd.Minute) / 15; // get the current quarter from now
+            int startQtr = (sd.Hour * 60 + sd.Minute) / 15; // quarter hour of the start
             if (y > _EndHour) { // don't extend past endhour
-              nowQtr = _EndHour * 4;
+              startQtr = _EndHour * 4;
             }
             int maxQtr = (int) ts.TotalMinutes / 15;
             if ((int) ts.TotalMinutes % 15 > 7) {
@@ -1617,25 +1617,25 @@ namespace DradeTia {
               arrDay = (int) ds2.TotalDays;
             }
             if (trace) {
-              dmp += "<br>ddiff=" + ds2.TotalDays + "|" + arrDay + "|" + nowQtr + "|" + Convert.ToInt32(ds2.TotalDays) + "|" + (int) Math.Round(ds2.TotalDays);
+              dmp += "<br>ddiff=" + ds2.TotalDays + "|" + arrDay + "|" + startQtr + "|" + Convert.ToInt32(ds2.TotalDays) + "|" + (int) Math.Round(ds2.TotalDays);
             } 
             if (arrDay < 0) {
               arrDay = 0;
-              nowQtr = 0;
+              startQtr = 0;
             }
             if (arrDay >= 31) {
               return;
             }
-            arr[arrDay,nowQtr] = calTip;
+            arr[arrDay,startQtr] = calTip;
             for (int i = 1; i < maxQtr; i++) {
-              if (nowQtr + i > 95) {
+              if (startQtr + i > 95) {
                 arrDay++;
                 if (arrDay > 30) {
                   return;
                 }
-                nowQtr = (-1 * i);
+                startQtr = (-1 * i);
               }
-              arr[arrDay,nowQtr + i] = calTip;
+              arr[arrDay,startQtr + i] = calTip;
             }
             break;
           case 4: // year view
@@ -1644,11 +1644,11 @@ namespace DradeTia {
               maxHour++;
             }
             ds2 = sd - date1;
-            int longY = yearStartMonth; 
+            int firstMonth = yearStartMonth; 
             if (sd.Year > date1.Year) { // this is a followup year
-              longY -= 12;
+              firstMonth -= 12;
             }
-            arrDay = sd.Month - longY;
+            arrDay = sd.Month - firstMonth;
 
             qtr2 = sd.Day / 7; 
             if (qtr2 > 3) {
@@ -1657,7 +1657,7 @@ namespace DradeTia {
             if (trace)
             dmp += "<br>arrday=" + arrDay + "," + qtr2 + "," + ts.TotalDays + "," + maxHour;
 
-            if (eding.Year != sd.Year) {
+            if (realEnd.Year != sd.Year) {
               calTip += "|1"; // real end date in next year
             } else {
               calTip += "|0";
@@ -1809,10 +1809,10 @@ namespace DradeTia {
       string infoDiv = "<div class=AETLinfo style='max-width:[w]px;margin-top:" + showInfoTopMargin + "px'>";
       string groupUrl = "";
       prtRow = "";
-      string test = "";
-      int eventMonth = 0;
+      string printedInfo = "";
+      int lastEventId = 0;
       int startCell = -1;
-      bool crossedXmas = false;
+      bool crossedWeek = false;
       nbrRows++;
       if (trace) {
       dmp += "<br>Filling row..";
@@ -1866,7 +1866,7 @@ namespace DradeTia {
                 if (!tooltipUseExtraColumn) {
                   calInfo = d[3] + "\n" + d[2];
                 }
-                if (toltipShowLocation && !tooltipUseExtraColumn && !string.IsNullOrEmpty(d[1])) {
+                if (tooltipShowLocation && !tooltipUseExtraColumn && !string.IsNullOrEmpty(d[1])) {
                     calInfo += "\n" + d[1];
                 }
                 if (!string.IsNullOrEmpty(d[6])) { // additional fields
@@ -1911,9 +1911,9 @@ namespace DradeTia {
                   dispInfo = infoDiv.Replace("[w]","50") + d[infoColumnIndex] + "</div>";
                 }
                 mit += "<td style='" + brdr + "background-color:" + d[4] + "' width=25% title='" + calInfo + "' " + href + ">" + dispInfo + "</td>";
-                if (calInfo != test) {
+                if (calInfo != printedInfo) {
                   prtRow += "<li>" + calInfo + "</li>";
-                  test = calInfo;
+                  printedInfo = calInfo;
                 }
               } else {
                 string subBrdr = "";
@@ -2315,17 +2315,17 @@ namespace DradeTia {
                 calId = d[5];
                 int eventId = int.Parse(calId);
                 col = w;
-                if (eventMonth == 0) {
-                  eventMonth = eventId;
+                if (lastEventId == 0) {
+                  lastEventId = eventId;
                   startCell = r;
                 }
-                if (eventMonth == eventId && r == startCell + 1 && w == 0) {
+                if (lastEventId == eventId && r == startCell + 1 && w == 0) {
                   // event continues from the previous week row
                   mit = mit.Replace("AETLqcell" + rowCnt + startCell, "AETLcrossing");
                   mit = mit.Replace("AETLquart" + rowCnt + startCell + 6, "AETLcrossing");
-                  crossedXmas = true;
+                  crossedWeek = true;
                 } else {
-                  eventMonth = eventId;
+                  lastEventId = eventId;
                   startCell = r;
                 }
               } else {
@@ -2359,14 +2359,14 @@ namespace DradeTia {
                   if (span == 1) {
                     m += "border-right:1px solid white;";
                   }
-                  if (prevCol == 0 && !crossedXmas) {
+                  if (prevCol == 0 && !crossedWeek) {
                     m += "border-left:1px solid white;";
                   }
                   if (span > 0) {
-                    dmp += "...AAA " + prevCol + "|id=" + prevId + "|crossed=" + crossedXmas;
+                    dmp += "...AAA " + prevCol + "|id=" + prevId + "|crossed=" + crossedWeek;
                     mit += "<td class='AETLquarter AETLquart" + rowCnt + r + "6' colspan=" + span + " width=" + (14.286 * span).ToString(nfi) + "% style='" + m + "background-color:" + prevColor + "' title='" + prevTip + "' " + detBtn + "></td>";
-                    if (crossedXmas) {
-                      crossedXmas = false;
+                    if (crossedWeek) {
+                      crossedWeek = false;
                     }
                   }
                 }
@@ -2500,11 +2500,11 @@ namespace DradeTia {
       if (_PageReload > 0 && _PageReload != 9999) {
         string refresh = "";
         refresh += "<script type=\"text/javascript\">\n";
-        refresh += "function AETLpageReload" + ewsID + "() {\n";
+        refresh += "function AETLpageReload" + instanceID + "() {\n";
         refresh += "  u = location.href;";
         refresh += "  location.href = u;";
         refresh += "}\n";
-        refresh += "setTimeout(\"AETLpageReload" + ewsID + "();\"," + (_PageReload * 60000) + ");\n";
+        refresh += "setTimeout(\"AETLpageReload" + instanceID + "();\"," + (_PageReload * 60000) + ");\n";
         refresh += "</script>\n";
         writer.Write(refresh);
       }
