@@ -505,7 +505,6 @@ namespace DradeTia {
     }
 
     private void prevButton_Click(object sender, ImageClickEventArgs e) {
-      ImageButton objButton = (ImageButton)sender;
       if (curView == 1) {
         curDate = curDate.AddDays(-1);
       } else if (curView == 2) {
@@ -524,7 +523,6 @@ namespace DradeTia {
     }
 
     private void nextButton_Click(object sender, ImageClickEventArgs e) {
-      ImageButton objButton = (ImageButton)sender;
       if (curView == 1) {
         curDate = curDate.AddDays(1);
       } else if (curView == 2) {
@@ -1486,8 +1484,7 @@ namespace DradeTia {
       if (trace)
       dmp += "|sd=" + sd.ToString() + "|nx=" + curNext;
       if (nx <= sd) { // next date of Recurrence in this Year?
-          DateTime dt3 = new DateTime(DateTime.Today.Year + 1,1,1);
-          curNext = dt3.ToString();
+          curNext = new DateTime(DateTime.Today.Year + 1,1,1).ToString();
       }
       string curDayID = sd.ToString();
       reason = 110;
@@ -1520,7 +1517,6 @@ namespace DradeTia {
           ed = date2;
         }
 
-        int x = sd.Day;
         int y = sd.Hour;
         TimeSpan ts = ed - sd;
         TimeSpan ds2;
@@ -1931,9 +1927,7 @@ namespace DradeTia {
                     if (!string.IsNullOrEmpty(arr[r + _StartHour,n])) {
                       curResource = arr[r + _StartHour,n].Substring(1);
                     } else {
-                      DateTime dateMax = new DateTime(curDate.Year,curDate.Month,1);
-                      DateTime nextMax = dateMax.AddMonths(1);
-                      curResource = nextMax.ToString();
+                      curResource = new DateTime(curDate.Year,curDate.Month,1).AddMonths(1).ToString();
                     }
                     if (trace)
                     dateVal += "\n" + curResource;
